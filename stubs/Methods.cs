@@ -94,10 +94,10 @@ namespace NumPluginBase.Classification {
 			double[] strength = new double[ngroups];
 			foreach (int i in Enumerable.Range(0, x.Length).OrderBy(i => distance.Get(x[i], item)).Take(k)) {
 				foreach (int g in y[i]) {
-					strength[g] += 1.0 / k;
+					strength[g]++;
 				}
 			}
-			return strength;
+			return strength.Select(s => s / k).ToArray();
 		}
 	}
 }

@@ -29,7 +29,6 @@ namespace BaseLibS.Num.Cluster {
 	public class HierarchicalClusterNode {
 		public int left;
 		public int right;
-		public double distance;
 	}
 
 	public static class HierarchicalClustering {
@@ -70,7 +69,7 @@ namespace BaseLibS.Num.Cluster {
 						}
 					}
 				}
-				nodes[k] = new HierarchicalClusterNode {left = side[a], right = side[b], distance = dist[a, b]};
+				nodes[k] = new HierarchicalClusterNode {left = side[a], right = side[b]};
 				for (int c = 0; c < n; c++) {
 					dist[a, c] = dist[c, a] = (size[a] * dist[a, c] + size[b] * dist[b, c]) / (size[a] + size[b]);
 				}

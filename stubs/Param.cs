@@ -118,7 +118,7 @@ namespace BaseLibS.Param {
 	}
 
 	public class BoolParam : Parameter<bool> {
-		public BoolParam(string name, bool value = false) : base(name, value) {
+		public BoolParam(string name, bool value) : base(name, value) {
 		}
 
 		public override string StringValue {

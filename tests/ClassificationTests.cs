@@ -109,7 +109,7 @@ namespace PluginLearning.Tests {
 			Assert.Equal("A:1;C:3", sizes.StringValue);
 			param.FindParameter("Classes").StringValue = "Group";
 			Assert.Equal("A:1;B:100;C:3", sizes.StringValue);
-			Assert.True(param.GetParamWithSubParams<int>("Items are in").GetSubParameters().FindParameter("Group-wise feature sel.") is BoolWithSubParams { Value: true });
+			Assert.True(param.FindParameter("Group-wise feature sel.") is BoolWithSubParams {Value: true});
 			// With fewer than three classes, group-wise selection is switched off.
 			param.FindParameter("Classes").StringValue = "Batch";
 			Assert.Equal("b1:100;b2:100", sizes.StringValue);

@@ -82,6 +82,12 @@ namespace BaseLibS.Num.Learning {
 		public override double Predict(BaseVector x) {
 			return model.Predict(Features.Select(x, features));
 		}
+
+		/// <summary>The method trained on these features of x alone.</summary>
+		public static RegressionModel Train(RegressionMethod method, BaseVector[] x, double[] y, Parameters param,
+			int[] features) {
+			return new SelectedFeaturesRegressionModel(method.Train(Features.Select(x, features), y, param, 1), features);
+		}
 	}
 
 	/// <summary>
@@ -155,8 +161,7 @@ namespace BaseLibS.Num.Learning {
 				return method.Train(x, y, methodParams, 1);
 			}
 			int[] features = Features.Top(ranking.Rank(x, y, rankingParams, data, 1), n);
-			return new SelectedFeaturesRegressionModel(method.Train(Features.Select(x, features), y, methodParams, 1),
-				features);
+			return SelectedFeaturesRegressionModel.Train(method, x, y, methodParams, features);
 		}
 	}
 
@@ -198,11 +203,9 @@ namespace BaseLibS.Num.Learning {
 		/// <summary>Ranks once, then one model a size, in the order of GetSizes.</summary>
 		public RegressionModel[] Train(BaseVector[] x, double[] y, IGroupDataProvider data) {
 			int[] ranked = ranking.Rank(x, y, rankingParams, data, 1);
-			return GetSizes(x[0].Length).Select(size => {
-				int[] features = Features.Top(ranked, size);
-				return (RegressionModel) new SelectedFeaturesRegressionModel(
-					method.Train(Features.Select(x, features), y, methodParams, 1), features);
-			}).ToArray();
+			return GetSizes(x[0].Length)
+				.Select(size => SelectedFeaturesRegressionModel.Train(method, x, y, methodParams, Features.Top(ranked, size)))
+				.ToArray();
 		}
 	}
 }

@@ -8,25 +8,30 @@ using BaseLibS.Num.Matrix;
 namespace PerseusApi.Matrix {
 	public class MatrixData : IMatrixData {
 		public string Name { get; set; }
-		public List<string> ColumnNames { get; set; } = new List<string>();
-		public List<string> ColumnDescriptions { get; set; } = new List<string>();
-		public MatrixIndexer Values { get; private set; } = new DoubleMatrixIndexer(new double[0, 0]);
-		public MatrixIndexer Quality { get; private set; } = new DoubleMatrixIndexer(new double[0, 0]);
-		public BoolMatrixIndexer IsImputed { get; private set; } = new BoolMatrixIndexer();
+		public List<string> ColumnNames { get; set; }
+		public List<string> ColumnDescriptions { get; set; }
+		public MatrixIndexer Values { get; private set; }
+		public MatrixIndexer Quality { get; private set; }
+		public BoolMatrixIndexer IsImputed { get; private set; }
 		public int RowCount => Values.RowCount;
 		public int ColumnCount => Values.ColumnCount;
-		public List<string> StringColumnNames { get; private set; } = new List<string>();
-		public List<string[]> StringColumns { get; private set; } = new List<string[]>();
-		public List<string> CategoryColumnNames { get; private set; } = new List<string>();
-		private List<string[][]> categoryColumns = new List<string[][]>();
-		public List<string> NumericColumnNames { get; private set; } = new List<string>();
-		public List<double[]> NumericColumns { get; private set; } = new List<double[]>();
-		public List<string> MultiNumericColumnNames { get; private set; } = new List<string>();
-		public List<double[][]> MultiNumericColumns { get; private set; } = new List<double[][]>();
-		public List<string> CategoryRowNames { get; private set; } = new List<string>();
-		private List<string[][]> categoryRows = new List<string[][]>();
-		public List<string> NumericRowNames { get; private set; } = new List<string>();
-		public List<double[]> NumericRows { get; private set; } = new List<double[]>();
+		public List<string> StringColumnNames { get; private set; }
+		public List<string[]> StringColumns { get; private set; }
+		public List<string> CategoryColumnNames { get; private set; }
+		private List<string[][]> categoryColumns;
+		public List<string> NumericColumnNames { get; private set; }
+		public List<double[]> NumericColumns { get; private set; }
+		public List<string> MultiNumericColumnNames { get; private set; }
+		public List<double[][]> MultiNumericColumns { get; private set; }
+		public List<string> CategoryRowNames { get; private set; }
+		private List<string[][]> categoryRows;
+		public List<string> NumericRowNames { get; private set; }
+		public List<double[]> NumericRows { get; private set; }
+
+		/// <summary>An empty matrix.</summary>
+		public MatrixData() {
+			Clear();
+		}
 
 		public string[][] GetCategoryColumnAt(int index) {
 			return categoryColumns[index];

@@ -40,7 +40,7 @@ namespace Example {
 					Parameter p = param.FindParameter(name) ?? throw new ArgumentException($"No parameter is called '{name}'.");
 					p.StringValue = setting.Substring(eq + 1);
 				}
-				ProcessInfo processInfo = new ProcessInfo {NumThreads = GetMaxThreads(activity, param)};
+				ProcessInfo processInfo = new ProcessInfo {NumThreads = activity.GetMaxThreads(param)};
 				IMatrixData[] supplTables = null;
 				IDocumentData[] documents = null;
 				activity.ProcessData(mdata, param, ref supplTables, ref documents, processInfo);
@@ -57,14 +57,6 @@ namespace Example {
 				Console.Error.WriteLine(e.Message);
 				return 1;
 			}
-		}
-
-		/// <summary>
-		/// An activity whose dialog holds no "Number of threads" (two sequence steps have an empty
-		/// dialog) runs on one thread.
-		/// </summary>
-		private static int GetMaxThreads(IMatrixProcessing activity, Parameters param) {
-			return param.GetParam("Number of threads") == null ? 1 : activity.GetMaxThreads(param);
 		}
 
 		/// <summary>

@@ -15,8 +15,7 @@ namespace PluginLearning {
 		}
 
 		/// <summary>
-		/// A null indices array is handed straight to SubArray, so what null selects depends on
-		/// that call.
+		/// A null indices array selects all items.
 		/// </summary>
 		public DataProvider(IMatrixData mdata, bool itemsAreInRows, int[] indices) {
 			this.mdata = mdata;
@@ -44,7 +43,8 @@ namespace PluginLearning {
 		}
 
 		private string[][] GetGroupDataOnIndices(int ind) {
-			return ArrayUtils.SubArray(GetGroupDataImpl(ind), indices);
+			string[][] vals = GetGroupDataImpl(ind);
+			return indices == null ? vals : ArrayUtils.SubArray(vals, indices);
 		}
 
 		/// <summary>
@@ -52,7 +52,7 @@ namespace PluginLearning {
 		/// matrix, so nesting composes the selections.
 		/// </summary>
 		public IGroupDataProvider SubIndices(int[] o) {
-			return new DataProvider(mdata, itemsAreInRows, ArrayUtils.SubArray(indices, o));
+			return new DataProvider(mdata, itemsAreInRows, indices == null ? o : ArrayUtils.SubArray(indices, o));
 		}
 	}
 }

@@ -118,9 +118,9 @@ namespace PluginLearning {
 				for (int j = 0; j < ns; j++) {
 					double s = 0;
 					for (int k2 = 0; k2 < ns; k2++) {
-						// Projects each sample onto eigenvector oe[i], scaled by that eigenvalue
-						// times ns.
-						s += evecs[k2, oe[i]] * kr[k2, j] * evals[oe[i]] * ns;
+						// Projects each sample onto eigenvector oe[i], divided by the square root of
+						// that eigenvalue so that the component has unit length in feature space.
+						s += evecs[k2, oe[i]] * kr[k2, j] / Math.Sqrt(evals[oe[i]]);
 					}
 					res[i, j] = s;
 				}

@@ -101,6 +101,10 @@ namespace PluginLearning {
 			// Only items with a finite y take part. NaN or infinite values mark unknown items and
 			// are dropped from training and evaluation.
 			var assignedInds = GetAssignedInds(y);
+			if (assignedInds.Length == 0) {
+				processInfo.ErrString = "There are no items with a valid output value.";
+				return;
+			}
 			double[] yAssigned = ArrayUtils.SubArray(y, assignedInds);
 			// Sub-groups are cut to the same assigned indices so they stay aligned with yAssigned.
 			string[][] subGroupsAssigned = subGroups != null ? ArrayUtils.SubArray(subGroups, assignedInds) : null;
@@ -216,8 +220,8 @@ namespace PluginLearning {
 					break;
 				case 2: {
 						int numberOfRepeats = subParams.GetParam<int>("Number of repeats").Value;
-						int trainSetPercentage = subParams.GetParam<int>("Test set percentage").Value;
-						RandomSamplingCrossValidation(cwr, trainData, y, subGroupsTrans, trainSetPercentage, numberOfRepeats, out resultTrue, out resultPredicted, data, nthreads, processInfo);
+						int testSetPercentage = subParams.GetParam<int>("Test set percentage").Value;
+						RandomSamplingCrossValidation(cwr, trainData, y, subGroupsTrans, testSetPercentage, numberOfRepeats, out resultTrue, out resultPredicted, data, nthreads, processInfo);
 					}
 					break;
 				default:
@@ -238,7 +242,7 @@ namespace PluginLearning {
 		}
 
 		private static void RandomSamplingCrossValidation(RegressionWithRankingMultiSizes cwr, IList<BaseVector> x,
-			IList<double> y, IList<int[]> subGroups, int trainSetPercentage, int numberOfRepeats, out List<double>[] resultTrue,
+			IList<double> y, IList<int[]> subGroups, int testSetPercentage, int numberOfRepeats, out List<double>[] resultTrue,
 			out List<double>[] resultPredicted, DataProvider data, int nthreads, ProcessInfo processInfo) {
 			var sizes = cwr.GetSizes(x[0].Length);
 			var resultTrue1 = new List<double>[sizes.Length];
@@ -252,9 +256,9 @@ namespace PluginLearning {
 			var n = subGroups.Count;
 			// Rounds to the nearest group count but never below 1. For example, 10 groups at 30
 			// percent give 3.
-			var trainSetSize = Math.Max((int) Math.Round(n * trainSetPercentage/100.0), 1);
+			var testSetSize = Math.Max((int) Math.Round(n * testSetPercentage/100.0), 1);
 
-			NumPluginUtils.GetRandomSamplingSubsets(trainSetSize, n, out int[][] trainingSets,
+			NumPluginUtils.GetRandomSamplingSubsets(testSetSize, n, out int[][] trainingSets,
 				out int[][] testSets, numberOfRepeats);
 			var td = new ThreadDistributor(nthreads, trainingSets.Length, i => Calc3(i, subGroups, trainingSets, testSets, cwr, data, x, y, resultTrue1, resultPredicted1));
 			processInfo.threadDistributors.Add(td);

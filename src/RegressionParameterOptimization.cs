@@ -137,6 +137,10 @@ namespace PluginLearning {
 			// from x, y and the sub-groups, so every index used below refers to the reduced
 			// arrays.
 			var assignedInds = GetAssignedInds(output);
+			if (assignedInds.Length == 0) {
+				processInfo.ErrString = "There are no items with a valid output value.";
+				return;
+			}
 			var y = output.SubArray(assignedInds);
 			var subY = subG != null ? subG.SubArray(assignedInds) : null;
 			errString = NumPluginUtils.CheckSubGroups(subY);
@@ -369,14 +373,14 @@ namespace PluginLearning {
 
 		private static void RandomSamplingCrossValidation(RegressionWithRanking cwr, IList<BaseVector> x,
 			IList<double> y, IList<int[]> subGroups, List<double> resultTrue, List<double> resultPredicted,
-			int trainSetPercentage, int numberOfRepeats, DataProvider data, int nthreads, ProcessInfo processInfo) {
+			int testSetPercentage, int numberOfRepeats, DataProvider data, int nthreads, ProcessInfo processInfo) {
 			var ngroups = subGroups.Count;
-			// Rounded and kept at 1 or more, so training is never empty. For example, 10 groups at
-			// 70 percent give 7 training groups.
-			var ntrain = Math.Max((int) Math.Round(ngroups*trainSetPercentage/100.0), 1);
+			// Rounded and kept at 1 or more, so the test set is never empty. For example, 10 groups
+			// at 30 percent give 3 test groups.
+			var ntest = Math.Max((int) Math.Round(ngroups*testSetPercentage/100.0), 1);
 			int[][] trainingSets;
 			int[][] testSets;
-			NumPluginUtils.GetRandomSamplingSubsets(ntrain, ngroups, out trainingSets, out testSets, numberOfRepeats,
+			NumPluginUtils.GetRandomSamplingSubsets(ntest, ngroups, out trainingSets, out testSets, numberOfRepeats,
 				null, 0);
 			var td = new ThreadDistributor(nthreads, trainingSets.Length, i => Calc3(i, subGroups, trainingSets, testSets, cwr, data, x, y, resultTrue, resultPredicted));
 			processInfo.threadDistributors.Add(td);

@@ -39,11 +39,12 @@ namespace PluginLearning
 
         /// <summary>
         /// Looks the parameter up by its title, so this string must match the thread-count
-        /// parameter's title exactly.
+        /// parameter's title exactly. A dialog without it, such as the empty one below, gives one
+        /// thread.
         /// </summary>
         public int GetMaxThreads(Parameters parameters)
         {
-            return parameters.GetParam<int>("Number of threads").Value;
+            return parameters.GetParam<int>("Number of threads")?.Value ?? 1;
         }
 
         public bool HasButton
@@ -72,16 +73,16 @@ namespace PluginLearning
         }
 
         /// <summary>
-        /// Declares one supplementary table; HelpSupplTables must hold one entry per declared
-        /// table.
+        /// Declares no supplementary table, as the empty ProcessData below makes none;
+        /// HelpSupplTables must hold one entry per declared table.
         /// </summary>
         public int NumSupplTables
         {
-            get { return 1; }
+            get { return 0; }
         }
         public string[] HelpSupplTables
         {
-            get { return new [] {""}; }
+            get { return new string[0]; }
         }
         public int NumDocuments
         {

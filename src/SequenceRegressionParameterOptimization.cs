@@ -39,11 +39,12 @@ namespace PluginLearning
 
         /// <summary>
         /// Looks the parameter up by its title, so this string must match the thread-count
-        /// parameter's title exactly.
+        /// parameter's title exactly. A dialog without it, such as the empty one below, gives one
+        /// thread.
         /// </summary>
         public int GetMaxThreads(Parameters parameters)
         {
-            return parameters.GetParam<int>("Number of threads").Value;
+            return parameters.GetParam<int>("Number of threads")?.Value ?? 1;
         }
 
         public bool HasButton

@@ -37,6 +37,19 @@ namespace PluginLearning.Tests {
 			Assert.Equal(Enumerable.Range(1, 5).Select(i => "Component " + i), mdata.StringColumns[0]);
 		}
 
+		[Fact]
+		public void LinearKernelScoresAreTheCentredSamplesAlongTheirLine() {
+			foreach (IMatrixProcessing activity in new IMatrixProcessing[] {new KernelPcaProc(), new KernelCanonicalCorrelationProc()}) {
+				// Samples j * (1, 2): centred, they lie at (j - 1) * sqrt(5) along the line.
+				MatrixData mdata = Columns(Matrix(2, 3, (i, j) => (i + 1) * j));
+				Assert.Null(Run(activity, mdata, out _, "Kernel=Linear"));
+				Assert.Equal(1, mdata.RowCount);
+				for (int j = 0; j < 3; j++) {
+					Assert.Equal(Math.Abs(j - 1) * Math.Sqrt(5), Math.Abs(mdata.Values[0, j]), 9);
+				}
+			}
+		}
+
 		[Theory]
 		[InlineData(1, "Kernel=Linear")]
 		[InlineData(2, "Kernel=Polynomial", "Degree=2")]

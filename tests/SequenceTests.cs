@@ -17,8 +17,10 @@ namespace PluginLearning.Tests {
 			Assert.Equal(new[] {0}, param.GetParam<int[]>("Outputs").Value);
 			foreach (IMatrixProcessing activity in new IMatrixProcessing[] {new SequenceClassificationProcessing(),
 				new SequenceRegressionProcessing(), new SequenceRegressionParameterOptimization()}) {
+				Assert.True(activity.GetMaxThreads(GetParameters(activity, mdata)) >= 1);
 				Assert.Null(Run(activity, mdata, out IMatrixData[] suppl));
 				Assert.Null(suppl);
+				Assert.Equal(activity.NumSupplTables, suppl?.Length ?? 0);
 				Assert.Equal(new[] {"F0", "F1"}, mdata.ColumnNames);
 				Assert.Equal(3, mdata.RowCount);
 			}

@@ -56,7 +56,7 @@ namespace PluginLearning.Tests {
 
 		[Theory]
 		[InlineData("Cross-validation type=Leave one out")]
-		[InlineData("Cross-validation type=n-fold", "n=3")]
+		[InlineData("Cross-validation type=n-fold", "n=5")]
 		[InlineData("Cross-validation type=Random sampling", "Number of repeats=20")]
 		[InlineData("Sub-classes=Pair")]
 		public void FeatureOptimizationPredictsEveryKnownItemInEachCrossValidation(params string[] settings) {

@@ -25,7 +25,7 @@ using Utils;
 namespace PluginLearning {
 	public class ClassificationProcessing : IMatrixProcessing {
 		public bool HasButton => false;
-		public BaseLibS.Graph.Bitmap2 DisplayImage => null;
+		public Bitmap2 DisplayImage => null;
 		public string Description =>
 			"This activity does cross-validation of assigned items and/or prediction of unassigned items with "
 			+ "a classification algorithm of the user's choice. Items can be in rows or columns.";
@@ -172,7 +172,7 @@ namespace PluginLearning {
 			ClassificationFeatureRankingMethod rankingMethod = null;
 			Parameters featureRankingSubParams = null;
 			var numberOfFeatures = 0;
-			var dogroupWise = false;
+			var doGroupWise = false;
 			int[] sizesOfTopRankingFeatures = null;
 			// The feature selection settings are read from whichever dimension, rows or columns,
 			// the items were declared to be in.
@@ -183,14 +183,14 @@ namespace PluginLearning {
 				featureRankingSubParams = rankingMethodParams.GetSubParameters();
 				numberOfFeatures = selectionParams.GetSubParameters().GetParam<int>("Number of features").Value;
 				var groupWise = selectionParams.GetSubParameters().GetParamWithSubParams<bool>("Group-wise feature sel.");
-				dogroupWise = groupWise.Value;
-				if (allGroups.Length < 3 & dogroupWise) {
+				doGroupWise = groupWise.Value;
+				if (allGroups.Length < 3 & doGroupWise) {
 					processInfo.ErrString = "Group-wise feature selection only works for three or more groups.";
 					return;
 				}
 				// Group-wise sizes are looked up by group name. A name missing from the dictionary
 				// ends in the error below.
-				if (allGroups.Length > 2 & dogroupWise) {
+				if (allGroups.Length > 2 & doGroupWise) {
 					try {
 						var dic =
 							((DictionaryIntValueParam) groupWise.GetSubParameters().GetParam("Group-wise n. of features")).Value;
@@ -205,7 +205,7 @@ namespace PluginLearning {
 				}
 			}
 			var classWithRanking = new ClassificationWithRanking(method, rankingMethod, numberOfFeatures,
-				methodParams, featureRankingSubParams, dogroupWise, sizesOfTopRankingFeatures);
+				methodParams, featureRankingSubParams, doGroupWise, sizesOfTopRankingFeatures);
 			var ngroups = allGroups.Length;
 			var finalIndex = new List<int>();
 			var finalData = new List<double[]>();
@@ -234,15 +234,15 @@ namespace PluginLearning {
 				int[] order;
 				foreach (var model in cvResult) {
 					topLabels.Add(ArrayUtils.MaxInd(model));
-					var temp = new List<int>();
+					var winners = new List<int>();
 					for (var j = 0; j < model.Length; j++) {
 						// Every group with a positive score counts as a winner. With
 						// preference-above-chance scores, more than one group or none may qualify.
 						if (model[j] > 0) {
-							temp.Add(j);
+							winners.Add(j);
 						}
 					}
-					topNLabels.Add(temp.ToArray());
+					topNLabels.Add(winners.ToArray());
 				}
 				if (doSecond) {
 					// Group means come only from the assigned training items, using every group an
@@ -262,15 +262,15 @@ namespace PluginLearning {
 						// best with the item. The winning group itself is excluded, so there are
 						// ngroups-1 candidates.
 						var bestInd = ArrayUtils.MaxInd(corrAll);
-						var alphaa = alphaAll[bestInd];
+						var bestAlpha = alphaAll[bestInd];
 						// Alpha is clamped to [0,1] only after the best candidate has been picked
 						// by correlation, so the reported fraction always lies between the two
 						// means.
-						alphaa = Math.Max(Math.Min(alphaa, 1), 0);
-						var corrr = corrAll[bestInd];
+						bestAlpha = Math.Max(Math.Min(bestAlpha, 1), 0);
+						var bestCorr = corrAll[bestInd];
 						var selectedInd = secondInds[bestInd];
-						alphaList.Add(alphaa);
-						corrList.Add(corrr);
+						alphaList.Add(bestAlpha);
+						corrList.Add(bestCorr);
 						secondPredList.Add(new[] {allGroups[selectedInd]});
 					}
 				}
@@ -302,13 +302,13 @@ namespace PluginLearning {
 				finalIndex.AddRange(unassignedInds);
 				foreach (var model in preds) {
 					topLabels.Add(ArrayUtils.MaxInd(model));
-					var temp = new List<int>();
+					var winners = new List<int>();
 					for (var j = 0; j < model.Length; j++) {
 						if (model[j] > 0) {
-							temp.Add(j);
+							winners.Add(j);
 						}
 					}
-					topNLabels.Add(temp.ToArray());
+					topNLabels.Add(winners.ToArray());
 				}
 				if (doSecond) {
 					var group = CalcGroupMeans(trainData, y, ngroups);
@@ -323,12 +323,12 @@ namespace PluginLearning {
 							Fit(testData[i], group[mainInd], group[index], out alphaAll[j], out corrAll[j]);
 						}
 						var bestInd = ArrayUtils.MaxInd(corrAll);
-						var alphaa = alphaAll[bestInd];
-						alphaa = Math.Max(Math.Min(alphaa, 1), 0);
-						var corrr = corrAll[bestInd];
+						var bestAlpha = alphaAll[bestInd];
+						bestAlpha = Math.Max(Math.Min(bestAlpha, 1), 0);
+						var bestCorr = corrAll[bestInd];
 						var selectedInd = secondInds[bestInd];
-						alphaList.Add(alphaa);
-						corrList.Add(corrr);
+						alphaList.Add(bestAlpha);
+						corrList.Add(bestCorr);
 						secondPredList.Add(new[] {allGroups[selectedInd]});
 					}
 				}
@@ -469,21 +469,21 @@ namespace PluginLearning {
 			if (m.Length == 0) {
 				return new int[0];
 			}
-			var alt = new double[m.Length, m[0].Length];
+			var matrix = new double[m.Length, m[0].Length];
 			for (var i = 0; i < m.Length; i++) {
 				for (var j = 0; j < m[0].Length; j++) {
-					alt[i, j] = m[i][j];
+					matrix[i, j] = m[i][j];
 				}
 			}
-			return GetOrder(new DoubleMatrixIndexer(alt));
+			return GetOrder(new DoubleMatrixIndexer(matrix));
 		}
 
 		private static int[] GetOrder(MatrixIndexer m) {
 			var tree = HierarchicalClustering.TreeCluster(m, MatrixAccess.Rows, new EuclideanDistance(),
 				HierarchicalClusterLinkage.Average, false, false, 1, (i => { }));
-			int[] m1, p1, p2, p3, p4;
-			HierarchicalClustering.CalcTree(tree, out m1, out p1, out p2, out p3, out p4);
-			return p4;
+			int[] sizes, starts, ends, positions, order;
+			HierarchicalClustering.CalcTree(tree, out sizes, out starts, out ends, out positions, out order);
+			return order;
 		}
 
 		/// <summary>
@@ -491,16 +491,16 @@ namespace PluginLearning {
 		/// the order of the inner lists.
 		/// </summary>
 		private static T[] Concat<T>(IList<IList<T>> x) {
-			var ncols = 0;
+			var length = 0;
 			foreach (var t in x) {
-				ncols += t.Count;
+				length += t.Count;
 			}
-			var temp = new T[ncols];
+			var result = new T[length];
 			var index = 0;
 			foreach (var i in x.SelectMany(t => t)) {
-				temp[index++] = i;
+				result[index++] = i;
 			}
-			return temp;
+			return result;
 		}
 
 		private static List<T[]> ExtractSubArrays<T>(IEnumerable<T[]> x, IList<int> inds) {
@@ -540,9 +540,9 @@ namespace PluginLearning {
 						return NfoldCrossValidation(cwr, trainData, y, groups, ngroups, n, data, nthreads, processInfo);
 					}
 				case 2: {
-						var testSetPercentatage = param.GetParam<int>("Test set percentage").Value;
+						var testSetPercentage = param.GetParam<int>("Test set percentage").Value;
 						var numberOfRepeats = param.GetParam<int>("Number of repeats").Value;
-						return RandomSamplingCrossValidation(cwr, trainData, y, groups, ngroups, testSetPercentatage, numberOfRepeats, data, nthreads, processInfo);
+						return RandomSamplingCrossValidation(cwr, trainData, y, groups, ngroups, testSetPercentage, numberOfRepeats, data, nthreads, processInfo);
 					}
 			}
 			throw new Exception("Never get here.");
@@ -561,7 +561,7 @@ namespace PluginLearning {
 			// of 20 subgroups rounds to 1, and 50% gives 10.
 			var testSetGroupSize = Math.Max((int)Math.Round(numberOfGroups*testSetPercentage/100.0), 1);
 			NumPluginUtils.GetRandomSamplingSubsets(testSetGroupSize, numberOfGroups, out trainingSets, out testSets, numberOfRepeats, y, ngroups);
-			var distributor = new ThreadDistributor(nthreads, trainingSets.Length, (i => Calc3(i, cwr, x, y, subGroups, ngroups, trainingSets, testSets, data, result)));
+			var distributor = new ThreadDistributor(nthreads, trainingSets.Length, (i => CalcRandomSampling(i, cwr, x, y, subGroups, ngroups, trainingSets, testSets, data, result)));
 			processInfo.threadDistributors.Add(distributor);
 			distributor.Start();
 			var d = new double[result.Length][];
@@ -579,7 +579,7 @@ namespace PluginLearning {
 			return d; //return everything as preference increase above the reference of 1/n
 		}
 
-		private static void Calc3(int i, ClassificationWithRanking cwr, IList<BaseVector> x, IList<int[]> y, IList<int[]> subGroups, int ngroups, IList<int[]> trainingSets, IList<int[]> testSets, DataProvider data, IList<ThreadSafeArray<double>> result) {
+		private static void CalcRandomSampling(int i, ClassificationWithRanking cwr, IList<BaseVector> x, IList<int[]> y, IList<int[]> subGroups, int ngroups, IList<int[]> trainingSets, IList<int[]> testSets, DataProvider data, IList<ThreadSafeArray<double>> result) {
 			var testSet = ArrayUtils.Concat(ArrayUtils.SubArray(subGroups, testSets[i]));
 			var trainingSet = ArrayUtils.Concat(ArrayUtils.SubArray(subGroups, trainingSets[i]));
 			var model = cwr.Train(ArrayUtils.SubArray(x, trainingSet), ArrayUtils.SubArray(y, trainingSet),
@@ -612,7 +612,7 @@ namespace PluginLearning {
 			var subThreads = nfoldSubGroups.Length;
 			var numThreadsPerModel = GetSubThreads(subThreads, nthreads);
 			var distributor = new ThreadDistributor(nthreads, subThreads,
-				(jj => Calc2(jj, subGroups, nfoldSubGroups, cwr, x, y, ngroups, data, result, numThreadsPerModel[jj], null)));
+				(jj => CalcNfold(jj, subGroups, nfoldSubGroups, cwr, x, y, ngroups, data, result, numThreadsPerModel[jj], null)));
 			processInfo.threadDistributors.Add(distributor);
 			distributor.Start();
 			return result;
@@ -659,7 +659,7 @@ namespace PluginLearning {
 			return result;
 		}
 
-		private static void Calc2(int i, IList<int[]> subGroups, IList<int[]> nfoldSubGroups, ClassificationWithRanking cwr, IList<BaseVector> x, IList<int[]> y, int ngroups, DataProvider data, IList<double[]> result, int nthreads, Responder responder) {
+		private static void CalcNfold(int i, IList<int[]> subGroups, IList<int[]> nfoldSubGroups, ClassificationWithRanking cwr, IList<BaseVector> x, IList<int[]> y, int ngroups, DataProvider data, IList<double[]> result, int nthreads, Responder responder) {
 			// The folds hold subgroup indices, so whole subgroups stay together in either the test
 			// set or the training set.
 			var testSet = ArrayUtils.Concat(ArrayUtils.SubArray(subGroups, nfoldSubGroups[i]));
@@ -674,13 +674,13 @@ namespace PluginLearning {
 		private static double[][] LeaveOneOutCrossValidation(ClassificationWithRanking cwr, IList<BaseVector> x,
 			IList<int[]> y, IList<int[]> subGroups, int ngroups, DataProvider data, int nthreads, ProcessInfo processInfo) {
 			var result = new double[x.Count][];
-			var distributor = new ThreadDistributor(nthreads, subGroups.Count, (i => Calc1(i, subGroups, x, y, ngroups, result, cwr, data)));
+			var distributor = new ThreadDistributor(nthreads, subGroups.Count, (i => CalcLeaveOneOut(i, subGroups, x, y, ngroups, result, cwr, data)));
 			processInfo.threadDistributors.Add(distributor);
 			distributor.Start();
 			return result;
 		}
 
-		private static void Calc1(int i, IList<int[]> subGroups, IList<BaseVector> x, IList<int[]> y, int ngroups, IList<double[]> result, ClassificationWithRanking cwr, DataProvider data) {
+		private static void CalcLeaveOneOut(int i, IList<int[]> subGroups, IList<BaseVector> x, IList<int[]> y, int ngroups, IList<double[]> result, ClassificationWithRanking cwr, DataProvider data) {
 			// Leave-one-out leaves out one whole subgroup at a time. Replicates sharing a subgroup
 			// are never split between training and test.
 			var testSubSet = subGroups[i];

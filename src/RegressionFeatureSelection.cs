@@ -89,11 +89,11 @@ namespace PluginLearning {
 		}
 
 		public void ProcessData(IMatrixData mdata, Parameters param, ref IMatrixData[] supplTables, ref IDocumentData[] documents, ProcessInfo processInfo) {
-			ParameterWithSubParams<int> row1col0Param = param.GetParamWithSubParams<int>("Items are in");
+			ParameterWithSubParams<int> itemsAreInParam = param.GetParamWithSubParams<int>("Items are in");
 			// Choice 0 is "Rows" and choice 1 is "Columns". The dialog defaults to Columns (Value
 			// = 1).
-			var rows = row1col0Param.Value == 0;
-			string errorString = RegressionProcessing.GetData(mdata, out BaseVector[] trainData, out double[] y, out string[][] subGroups, rows, row1col0Param.GetSubParameters());
+			var rows = itemsAreInParam.Value == 0;
+			string errorString = RegressionProcessing.GetData(mdata, out BaseVector[] trainData, out double[] y, out string[][] subGroups, rows, itemsAreInParam.GetSubParameters());
 			if (errorString != null) {
 				processInfo.ErrString = errorString;
 				return;
@@ -121,7 +121,7 @@ namespace PluginLearning {
 			ParameterWithSubParams<int> regressionParam = param.GetParamWithSubParams<int>("Regression algorithm");
 			RegressionMethod method = RegressionMethods.Get(regressionParam.Value);
 			Parameters regressionParams = regressionParam.GetSubParameters();
-			ParameterWithSubParams<int> rankingParam = row1col0Param.GetSubParameters().GetParamWithSubParams<int>("Feature ranking method");
+			ParameterWithSubParams<int> rankingParam = itemsAreInParam.GetSubParameters().GetParamWithSubParams<int>("Feature ranking method");
 			double sizeReductionFactor = param.GetParam<double>("Size reduction factor").Value;
 			int maxNumFeatures = param.GetParam<int>("Max. number of features").Value;
 			var featureRankingMethod = RegressionFeatureRankingMethods.Get(rankingParam.Value);
@@ -136,7 +136,7 @@ namespace PluginLearning {
 			// Built with assignedInds, so the ranking methods can map positions in the reduced set
 			// back to the original matrix.
 			var prov = new DataProvider(mdata, rows, assignedInds);
-			// The cwr features are appplied to the ORIGINAL data set, not the reduced one, therefore we need to keep track of the row indices.
+			// The cwr features are applied to the ORIGINAL data set, not the reduced one, therefore we need to keep track of the row indices.
 			DoCrossValidation(xValParams, cwr, trainDataAssigned, yAssigned,
 				subY, out List<double>[] resultTrue, out List<double>[] resultPredicted, prov, processInfo.NumThreads, processInfo);
 
@@ -189,13 +189,13 @@ namespace PluginLearning {
 		/// items to train on.
 		/// </summary>
 		private static int[] GetAssignedInds(double[] output) {
-			var newTrainData = new List<int>();
+			var inds = new List<int>();
 			for (int i = 0; i < output.Length; i++) {
 				if (!double.IsNaN(output[i]) && !double.IsInfinity(output[i])) {
-					newTrainData.Add(i);
+					inds.Add(i);
 				}
 			}
-			return newTrainData.ToArray();
+			return inds.ToArray();
 		}
 
 		private static void DoCrossValidation(ParameterWithSubParams<int> cvParams,
@@ -260,7 +260,7 @@ namespace PluginLearning {
 
 			NumPluginUtils.GetRandomSamplingSubsets(testSetSize, n, out int[][] trainingSets,
 				out int[][] testSets, numberOfRepeats);
-			var td = new ThreadDistributor(nthreads, trainingSets.Length, i => Calc3(i, subGroups, trainingSets, testSets, cwr, data, x, y, resultTrue1, resultPredicted1));
+			var td = new ThreadDistributor(nthreads, trainingSets.Length, i => CalcRandomSampling(i, subGroups, trainingSets, testSets, cwr, data, x, y, resultTrue1, resultPredicted1));
 			processInfo.threadDistributors.Add(td);
 			// The result lists are handed out right after Start returns, so all tasks must have
 			// written their predictions by then.
@@ -269,7 +269,7 @@ namespace PluginLearning {
 			resultPredicted = resultPredicted1;
 		}
 
-		private static void Calc3(int i, IList<int[]> subGroups, int[][] trainingSets, int[][] testSets, RegressionWithRankingMultiSizes 
+		private static void CalcRandomSampling(int i, IList<int[]> subGroups, int[][] trainingSets, int[][] testSets, RegressionWithRankingMultiSizes 
 			cwr, DataProvider data, IList<BaseVector> x, IList<double> y, List<double>[] resultTrue,
 			List<double>[] resultPredicted) {
 			// testSets and trainingSets hold group indices. Concatenating the groups turns them
@@ -299,14 +299,14 @@ namespace PluginLearning {
 				resultPredicted1[i] = new List<double>();
 			}
 			int[][] nFoldGroups = NumPluginUtils.GetNfoldSubGroups(subGroups.Count, n);
-			var td = new ThreadDistributor(nthreads, nFoldGroups.Length, i => Calc2(i, subGroups, nFoldGroups, cwr, data, x, y, resultTrue1, resultPredicted1));
+			var td = new ThreadDistributor(nthreads, nFoldGroups.Length, i => CalcNfold(i, subGroups, nFoldGroups, cwr, data, x, y, resultTrue1, resultPredicted1));
 			processInfo.threadDistributors.Add(td);
 			td.Start();
 			resultTrue = resultTrue1;
 			resultPredicted = resultPredicted1;
 		}
 
-		private static void Calc2(int i, IList<int[]> subGroups, int[][] nFoldGroups,
+		private static void CalcNfold(int i, IList<int[]> subGroups, int[][] nFoldGroups,
 			RegressionWithRankingMultiSizes cwr, DataProvider data, IList<BaseVector> x, IList<double> y,
 			List<double>[] resultTrue, List<double>[] resultPredicted) {
 			// Fold i is the test set. Every other fold is merged into the training set.
@@ -333,14 +333,14 @@ namespace PluginLearning {
 				resultTrue1[i] = new List<double>();
 				resultPredicted1[i] = new List<double>();
 			}
-			var td = new ThreadDistributor(nthreads, subGroups.Count, i => Calc1(i, subGroups, cwr, data, x, y, resultTrue1, resultPredicted1));
+			var td = new ThreadDistributor(nthreads, subGroups.Count, i => CalcLeaveOneOut(i, subGroups, cwr, data, x, y, resultTrue1, resultPredicted1));
 			processInfo.threadDistributors.Add(td);
 			td.Start();
 			resultTrue = resultTrue1;
 			resultPredicted = resultPredicted1;
 		}
 
-		private static void Calc1(int i, IList<int[]> subGroups, RegressionWithRankingMultiSizes cwr, DataProvider data, IList<BaseVector> x, IList<double> y, List<double>[] resultTrue, List<double>[] resultPredicted) {
+		private static void CalcLeaveOneOut(int i, IList<int[]> subGroups, RegressionWithRankingMultiSizes cwr, DataProvider data, IList<BaseVector> x, IList<double> y, List<double>[] resultTrue, List<double>[] resultPredicted) {
 			var testSet = subGroups[i];
 			// Leave-one-out leaves out a whole group, not a single item, so replicates are never
 			// split.

@@ -86,7 +86,7 @@ namespace PluginLearning {
 				}
 			};
 			param.AddRange(GetSubParameters(mdata, true));
-			var pcols = param;
+			var rowsParams = new Parameters(param);
 			param = new List<Parameter> {
 				new SingleChoiceParam("Output") {
 					Values = mdata.NumericRowNames,
@@ -100,9 +100,7 @@ namespace PluginLearning {
 				}
 			};
 			param.AddRange(GetSubParameters(mdata, false));
-			var prows = param;
-			var rowsParams = new Parameters(pcols);
-			var colsParams = new Parameters(prows);
+			var colsParams = new Parameters(param);
 			param = new List<Parameter>();
 			var colRowParam = new SingleChoiceWithSubParams("Items are in") {
 				Values = new[] {"Rows", "Columns"},
@@ -122,13 +120,13 @@ namespace PluginLearning {
 		public void ProcessData(IMatrixData mdata, Parameters param, ref IMatrixData[] supplTables,
 			ref IDocumentData[] documents, ProcessInfo processInfo) {
 			var colRowparam = param.GetParamWithSubParams<int>("Items are in");			
-			var cols = colRowparam.Value == 0;
+			var rows = colRowparam.Value == 0;
 			var cparams = colRowparam.GetSubParameters();
 			string errString;
 			double[] output;
-			string[][] subG;
+			string[][] subGroups;
 			BaseVector[] trainData;
-			errString = RegressionProcessing.GetData(mdata, out trainData, out output, out subG, cols, cparams);
+			errString = RegressionProcessing.GetData(mdata, out trainData, out output, out subGroups, rows, cparams);
 			if (errString != null) {
 				processInfo.ErrString = errString;
 				return;
@@ -142,7 +140,7 @@ namespace PluginLearning {
 				return;
 			}
 			var y = output.SubArray(assignedInds);
-			var subY = subG != null ? subG.SubArray(assignedInds) : null;
+			var subY = subGroups != null ? subGroups.SubArray(assignedInds) : null;
 			errString = NumPluginUtils.CheckSubGroups(subY);
 			if (errString != null) {
 				processInfo.ErrString = errString;
@@ -153,7 +151,7 @@ namespace PluginLearning {
 			var subgroupInt = subY != null ? NumPluginUtils.GetIntSubGroups(uniqueSubgroups, subY) : null;
 			//Prepare parameters
 			var regressionParam = cparams.GetParamWithSubParams<int>("Regression algorithm");
-			var classifier = RegressionMethods.Get(regressionParam.Value);
+			var method = RegressionMethods.Get(regressionParam.Value);
 			var regressionSubParams = regressionParam.GetSubParameters();
 			RegressionFeatureRankingMethod featureRanker = null;
 			Parameters featureRankingParams = null;
@@ -166,7 +164,7 @@ namespace PluginLearning {
 				featureRankingParams = featureRankingParam.GetSubParameters();
 				numberOfFeatures = featureSelectionParam.GetSubParameters().GetParam<int>("Number of features").Value;
 			}
-			var rWr = new RegressionWithRanking(classifier, featureRanker, numberOfFeatures, regressionSubParams,
+			var rWr = new RegressionWithRanking(method, featureRanker, numberOfFeatures, regressionSubParams,
 				featureRankingParams);
 			var cvparam = param.GetParamWithSubParams<int>("Cross-validation type");
 			var scanTypeParam = cparams.GetParamWithSubParams<int>("Parameter scan type");
@@ -174,7 +172,7 @@ namespace PluginLearning {
 			var scanParams = scanTypeParam.GetSubParameters();
 			// Built with assignedInds so that its indices line up with the reduced x and y used in
 			// training.
-			var dataProvider = new DataProvider(mdata, cols, assignedInds);
+			var dataProvider = new DataProvider(mdata, rows, assignedInds);
 			if (twoParams) {
 				var rvalues = new List<double>();
 				var cvalues = new List<double>();
@@ -186,17 +184,17 @@ namespace PluginLearning {
 				double rStep, cStep;
 				bool rAdd, cAdd;
 				double[] rValues, cValues;				
-				var tmp = scanParams.GetParam<int>("Parameter 1").StringValue;
-				SetValues(out rParamName, out rParam, out rIsIParam, out rIsFeatSelParam, out rNumValues, out rStep, out rAdd, out rValues, tmp, scanParams.GetParam<int>("Number of values 1").Value, scanParams.GetParam<double>("Step size 1").Value, scanParams.GetParam<int>("Step type 1").Value==0, regressionSubParams, featureRankingParams);
-				var tmp2 = scanParams.GetParam<int>("Parameter 2").StringValue;
+				var paramString1 = scanParams.GetParam<int>("Parameter 1").StringValue;
+				SetValues(out rParamName, out rParam, out rIsIParam, out rIsFeatSelParam, out rNumValues, out rStep, out rAdd, out rValues, paramString1, scanParams.GetParam<int>("Number of values 1").Value, scanParams.GetParam<double>("Step size 1").Value, scanParams.GetParam<int>("Step type 1").Value==0, regressionSubParams, featureRankingParams);
+				var paramString2 = scanParams.GetParam<int>("Parameter 2").StringValue;
 				// The same parameter on both axes would overwrite one scan value with the other.
 				// The run stops before any cross-validation.
-				if (tmp.Equals(tmp2)) {
+				if (paramString1.Equals(paramString2)) {
 					processInfo.ErrString =
 						"The two parameters to be scanned are identical. Please select two distinct parameters.";
 					return;
 				}
-				SetValues(out cParamName, out cParam, out cIsIParam, out cIsFeatSelParam, out cNumValues, out cStep, out cAdd, out cValues, tmp2, scanParams.GetParam<int>("Number of values 2").Value, scanParams.GetParam<double>("Step size 2").Value, scanParams.GetParam<int>("Step type 2").Value==0, regressionSubParams, featureRankingParams);
+				SetValues(out cParamName, out cParam, out cIsIParam, out cIsFeatSelParam, out cNumValues, out cStep, out cAdd, out cValues, paramString2, scanParams.GetParam<int>("Number of values 2").Value, scanParams.GetParam<double>("Step size 2").Value, scanParams.GetParam<int>("Step type 2").Value==0, regressionSubParams, featureRankingParams);
 				// The first parameter is the outer loop, so the output table lists all values of
 				// parameter 2 for each value of parameter 1. It has rNumValues times cNumValues
 				// rows.
@@ -285,18 +283,18 @@ namespace PluginLearning {
 		/// additive step 1 from 3 with 5 values gives 3, 4, 5, 6, 7. Multiplicative step 2 from 0.5
 		/// gives 0.5, 1, 2, 4, 8.
 		/// </summary>
-		private static void SetValues(out string paramName, out Parameter parameter, out bool isIntParam, out bool isFeatureSelectionParam, out int numValues, out double stepSize, out bool additive, out double[] paramValues, string paramString, int numVals, double step, bool add, Parameters classifierParams, Parameters rankerParams) {
+		private static void SetValues(out string paramName, out Parameter parameter, out bool isIntParam, out bool isFeatureSelectionParam, out int numValues, out double stepSize, out bool additive, out double[] paramValues, string paramString, int numVals, double step, bool add, Parameters regressionParams, Parameters rankerParams) {
 			// The choice string has the form "Regression:name" or "Ranking:name", as built in
 			// AddNames. Only the text between the first and second ':' is used as the name, so a
 			// name containing ':' is cut short.
-			var tmp = paramString.Split(':');
+			var parts = paramString.Split(':');
 			// Any prefix other than "Regression" is looked up among the ranking sub-parameters.
-			isFeatureSelectionParam = !tmp[0].Equals("Regression");
-			paramName = tmp[1];
+			isFeatureSelectionParam = !parts[0].Equals("Regression");
+			paramName = parts[1];
 			numValues = numVals;
 			stepSize = step;
 			additive = add;
-			parameter = isFeatureSelectionParam ? rankerParams.FindParameter(paramName) : classifierParams.FindParameter(paramName);
+			parameter = isFeatureSelectionParam ? rankerParams.FindParameter(paramName) : regressionParams.FindParameter(paramName);
 			isIntParam = parameter is IntParam;
 			paramValues = new double[numVals];
 			// The current setting is always the first value scanned, so numVals must be at least
@@ -382,7 +380,7 @@ namespace PluginLearning {
 			int[][] testSets;
 			NumPluginUtils.GetRandomSamplingSubsets(ntest, ngroups, out trainingSets, out testSets, numberOfRepeats,
 				null, 0);
-			var td = new ThreadDistributor(nthreads, trainingSets.Length, i => Calc3(i, subGroups, trainingSets, testSets, cwr, data, x, y, resultTrue, resultPredicted));
+			var td = new ThreadDistributor(nthreads, trainingSets.Length, i => CalcRandomSampling(i, subGroups, trainingSets, testSets, cwr, data, x, y, resultTrue, resultPredicted));
 			processInfo.threadDistributors.Add(td);
 			td.Start();
 		}
@@ -390,7 +388,7 @@ namespace PluginLearning {
 		/// <summary>
 		/// Trains on the sub-groups of sampling set i and predicts the items of its test set.
 		/// </summary>
-		private static void Calc3(int i, IList<int[]> subGroups, int[][] trainingSets, int[][] testSets,
+		private static void CalcRandomSampling(int i, IList<int[]> subGroups, int[][] trainingSets, int[][] testSets,
 			RegressionWithRanking cwr, DataProvider data, IList<BaseVector> x, IList<double> y,
 			List<double> resultTrue, List<double> resultPredicted) {						
 			var testInds = ArrayUtils.Concat(subGroups.SubArray(testSets[i]));
@@ -406,7 +404,7 @@ namespace PluginLearning {
 			IList<int[]> subGroups, int n, List<double> resultTrue, List<double> resultPredicted, DataProvider data, int nthreads, ProcessInfo processInfo) {
 			var ngroups = subGroups.Count;
 			var nfoldSets = NumPluginUtils.GetNfoldSubGroups(ngroups, n);
-			var td = new ThreadDistributor(nthreads, nfoldSets.Length, i => Calc2(i, subGroups, nfoldSets, cwr, data, x, y,
+			var td = new ThreadDistributor(nthreads, nfoldSets.Length, i => CalcNfold(i, subGroups, nfoldSets, cwr, data, x, y,
 				resultTrue, resultPredicted));
 			processInfo.threadDistributors.Add(td);
 			td.Start();
@@ -415,7 +413,7 @@ namespace PluginLearning {
 		/// <summary>
 		/// Fold i is the test set. All other folds, expanded to their items, form the training set.
 		/// </summary>
-		private static void Calc2(int i, IList<int[]> subGroups, int[][] nfoldSets, RegressionWithRanking cwr,
+		private static void CalcNfold(int i, IList<int[]> subGroups, int[][] nfoldSets, RegressionWithRanking cwr,
 			DataProvider data, IList<BaseVector> x, IList<double> y, List<double> resultTrue,
 			List<double> resultPredicted) {
 			var testInds = ArrayUtils.Concat(subGroups.SubArray(nfoldSets[i]));
@@ -430,7 +428,7 @@ namespace PluginLearning {
 		private static void LeaveOneOutCrossValidation(RegressionWithRanking cwr, IList<BaseVector> x,
 			IList<double> y, IList<int[]> subGroups, List<double> resultTrue, List<double> resultPredicted, DataProvider data, int nthreads, ProcessInfo processInfo) {
 			var td = new ThreadDistributor(nthreads, subGroups.Count,
-				i => Calc1(i, subGroups, cwr, data, x, y, resultTrue, resultPredicted));
+				i => CalcLeaveOneOut(i, subGroups, cwr, data, x, y, resultTrue, resultPredicted));
 			processInfo.threadDistributors.Add(td);
 			td.Start();
 		}
@@ -439,7 +437,7 @@ namespace PluginLearning {
 		/// Leaves out the whole sub-group i, trains on the rest, and predicts each member of the
 		/// left-out group.
 		/// </summary>
-		private static void Calc1(int i, IList<int[]> subGroups, RegressionWithRanking cwr, DataProvider data,
+		private static void CalcLeaveOneOut(int i, IList<int[]> subGroups, RegressionWithRanking cwr, DataProvider data,
 			IList<BaseVector> x, IList<double> y, List<double> resultTrue, List<double> resultPredicted) {
 			var subGroup = subGroups[i];
 			var cvset = ArrayUtils.Concat(ArrayUtils.RemoveAtIndex(subGroups, i));
@@ -525,13 +523,13 @@ namespace PluginLearning {
 		/// selection is set to "From feature ranking", it also lists those of the chosen ranking
 		/// method. Each entry is prefixed as SetValues expects.
 		/// </summary>
-		private static void ParametersChanged(IEnumerable<SingleChoiceParamWf> scp, IParameterWithSubParams classificationParam, IParameterWithSubParams rankingParam, SingleChoiceWithSubParams featSelParam) {
+		private static void ParametersChanged(IEnumerable<SingleChoiceParamWf> scp, IParameterWithSubParams regressionParam, IParameterWithSubParams rankingParam, SingleChoiceWithSubParams featSelParam) {
 			var values = new List<string>();
 			// Passing null makes the helpers return empty arrays, so no ranking settings are
 			// offered.
 			var rp1 = featSelParam.Value2 == 1 ? rankingParam : null;
-			AddNames(values, GetAllIntSubParams(classificationParam), "Regression");
-			AddNames(values, GetAllDoubleSubParams(classificationParam), "Regression");
+			AddNames(values, GetAllIntSubParams(regressionParam), "Regression");
+			AddNames(values, GetAllDoubleSubParams(regressionParam), "Regression");
 			AddNames(values, GetAllIntSubParams(rp1), "Ranking");
 			AddNames(values, GetAllDoubleSubParams(rp1), "Ranking");
 			foreach (var sc in scp) {

@@ -170,7 +170,7 @@ namespace PluginLearning {
 
 		public static double[][] GetExpressionData(IMatrixData data) {
 			// The outer index runs over columns, so exp[i] holds sample i.
-			double[][] exp = new double[((IDataWithAnnotationRows)data).ColumnCount][];
+			double[][] exp = new double[data.ColumnCount][];
 			for (int i = 0; i < exp.Length; i++) {
 				exp[i] = ArrayUtils.ToDoubles(data.Values.GetColumn(i));
 			}

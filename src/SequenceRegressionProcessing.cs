@@ -88,43 +88,39 @@ namespace PluginLearning
         {
         }
 
-        /// <summary>
-        /// Every cast below throws InvalidCastException if mdata does not implement
-        /// IDataWithAnnotationColumns.
-        /// </summary>
         public Parameters GetParameters(IMatrixData mdata, ref string errorString)
         {
             // Sequences and modifications are both chosen from the same string column list.
             var sequencesParam = new SingleChoiceParam("Sequences")
             {
-                Values = ((IDataWithAnnotationColumns) mdata).StringColumnNames,
+                Values = mdata.StringColumnNames,
                 Help = ""
             };
             var modificationsParam = new SingleChoiceParam("Modifications")
             {
-                Values = ((IDataWithAnnotationColumns) mdata).StringColumnNames,
+                Values = mdata.StringColumnNames,
                 Help = ""
             };
             var numMetaParam = new MultiChoiceParam("Numerical metadata")
             {
-                Values = ((IDataWithAnnotationColumns) mdata).NumericColumnNames,
+                Values = mdata.NumericColumnNames,
                 Help = ""
             };
             var catMetaParam = new MultiChoiceParam("Categorical metadata")
             {
-                Values = ((IDataWithAnnotationColumns) mdata).CategoryColumnNames,
+                Values = mdata.CategoryColumnNames,
                 Help = ""
             };
             var outputsParam = new MultiChoiceParam("Outputs")
             {
-                Values = ((IDataWithAnnotationColumns) mdata).NumericColumnNames,
+                Values = mdata.NumericColumnNames,
                 Help = ""
             };
             // Putting "<None>" first shifts every index by one: choice 0 means no grouping, and
             // choice k means category column k-1.
             var subclassesParam = new SingleChoiceParam("Sub-classes")
             {
-                Values = ArrayUtils.Concat(new[] {"<None>"}, ((IDataWithAnnotationColumns) mdata).CategoryColumnNames),
+                Values = ArrayUtils.Concat(new[] {"<None>"}, mdata.CategoryColumnNames),
                 Help =
                     "An additional grouping can be specified here indicating which items should never be separated in " +
                     "cross-validation. These could for instance be technical replicates."

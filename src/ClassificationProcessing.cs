@@ -586,8 +586,11 @@ namespace PluginLearning {
 				ngroups, data.SubIndices(trainingSet), 1);
 			foreach (var t in testSet) {
 				// Each repeat adds one vote for the predicted class of every item in its test set.
-				// Items drawn into several test sets collect several votes.
-				result[t][model.PredictClass(x[t])]++;
+				// Items drawn into several test sets collect several votes. The read and the write of
+				// the count are locked together, so repeats on other threads lose no vote.
+				lock (result[t]) {
+					result[t][model.PredictClass(x[t])]++;
+				}
 			}
 		}
 
